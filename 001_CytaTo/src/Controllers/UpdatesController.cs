@@ -1,0 +1,78 @@
+using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.AspNetCore.Mvc;
+
+
+namespace CytaTo.Controllers
+{
+    [Route("api/[controller]")]
+    [ApiController]
+    public class UpdatesController : ControllerBase
+    {
+        private ILogger<UpdatesController> _logger;
+        private IConfiguration _config;
+
+        public UpdatesController(ILogger<UpdatesController> logger, IConfiguration config)
+        {
+            _logger = logger;
+            _config = config;
+        }
+
+        // GET: api/<UpdatesController>
+        [HttpGet]
+        public async Task<IActionResult> Get()
+        {
+            if (Generic.UPDATE_READ_WRITE_LOCK.TryEnterReadLock() == false)
+                return Problem("Service Busy");
+
+            try
+            {
+                if (_config["UpdatesDirectory"] == null)
+                    return NotFound();
+
+                string fullName = _config["UpdatesDirectory"] + @"\Update.xml";
+
+                if (!System.IO.File.Exists(fullName))
+                {
+                    return NotFound();
+                }
+
+                var updateFile = new FileStream(fullName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, useAsync: true);
+                return File(updateFile, "text/xml");
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex.Message);
+                throw;
+            }
+            finally
+            {
+                Generic.UPDATE_READ_WRITE_LOCK.ExitReadLock();
+            }
+        }
+
+        [HttpGet]
+        [Route("[Action]/{fileName}")]
+        public async Task<IActionResult> Download(string fileName)
+        {
+
+            if (Generic.UPDATE_READ_WRITE_LOCK.TryEnterReadLock() == false)
+                return Problem("Service Busy");
+
+            try
+            {
+                string fullName = _config["UpdatesDirectory"] + @"\ClientSetup.msi";
+                var updateFile = new FileStream(fullName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, useAsync: true);
+                return File(updateFile, "application/x-ms-installer", fileName);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex.Message);
+                throw;
+            }
+            finally
+            {
+                Generic.UPDATE_READ_WRITE_LOCK.ExitReadLock();
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace SecurityModels;
+
+public class Packet(string reserved)
+{
+    public string Reserved { get; set; } = reserved;
+}
