@@ -54,7 +54,7 @@ namespace CytaTo
 
         //#####################################################################################
 
-        public static bool IsOK(IActionResult result)
+        public static bool IsOK(this IActionResult result)
         {
             return result is OkObjectResult || result is OkResult;
         }
@@ -168,7 +168,7 @@ namespace CytaTo
             return Shared.Support.GetString(NativeCalls.EncryptServerSym(Shared.Support.GetPointer(Shared.Support.Serialize(at))));
         }
 
-        public static T CryptoDeserialize<T>(SecurityModels.SecuredDataPacket packet)
+        public static T CryptoDeserialize<T>(this SecurityModels.SecuredDataPacket packet)
         {
             var serializedObject = Shared.Support.GetString(NativeCalls.DoubleDecrypt(Shared.Support.GetPointer(packet.Data),Shared.Support.GetPointer(packet.Reserved)));
 
@@ -182,7 +182,7 @@ namespace CytaTo
             }
         }
 
-        public static T CryptoDeserialize<T>(string data)
+        public static T CryptoDeserialize<T>(this string data)
         {
             var serializedObject = Shared.Support.GetString(NativeCalls.DecryptServerSym(Shared.Support.GetPointer(data)));
 

@@ -27,12 +27,12 @@ public class SkillsController : ControllerBase, IDisposable
 
     [HttpGet]
     [XAuthorize]
-    public async Task<List<Skill>> GetSkills(bool isTransfer = false, long? idProject = null)
+    public async Task<List<Shared.Skill>> GetSkills(bool isTransfer = false, long? idProject = null)
     {
         var ret = _db.Skills.Where(x =>
                 x.IdAppUser == User.GetId() &&
                 (idProject == null || x.IdProject == idProject) && x.Enabled && x.IsTransfer == isTransfer)
-            .Select(skill => new Skill
+            .Select(skill => new Shared.Skill
             {
                 idProject = skill.IdProject,
                 Budget = skill.Budget,
@@ -90,7 +90,7 @@ public class SkillsController : ControllerBase, IDisposable
     {
         var skillExtended = packet.CryptoDeserialize<SkillExtended>();
 
-        Skill skill = new()
+        DataAccess.Skill skill = new()
         {
             IdProject = skillExtended.idProject,
             Budget = skillExtended.Budget,

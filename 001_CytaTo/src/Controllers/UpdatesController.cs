@@ -29,7 +29,7 @@ namespace CytaTo.Controllers
                 if (_config["UpdatesDirectory"] == null)
                     return NotFound();
 
-                string fullName = _config["UpdatesDirectory"] + @"\Update.xml";
+                string fullName = Path.Combine(_config["UpdatesDirectory"]!, Generic.UPDATE_XML_FILE_NAME);
 
                 if (!System.IO.File.Exists(fullName))
                 {
@@ -60,7 +60,7 @@ namespace CytaTo.Controllers
 
             try
             {
-                string fullName = _config["UpdatesDirectory"] + @"\ClientSetup.msi";
+                string fullName = Path.Combine(_config["UpdatesDirectory"]!, Generic.UPDATE_MSI_FILE_NAME);
                 var updateFile = new FileStream(fullName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, useAsync: true);
                 return File(updateFile, "application/x-ms-installer", fileName);
             }

@@ -1,0 +1,6 @@
+namespace CytaTo
+{
+    public class InvalidLicenseException : Exception
+    {
+    }
+}

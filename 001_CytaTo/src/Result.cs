@@ -1,0 +1,7 @@
+namespace CytaTo
+{
+    public class Result<T>(T value)
+    {
+        public T Value { get; set; } = value;
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared;
+
+public class ActivateResult
+{
+    public int NumberOfUsers { get; set; }
+}

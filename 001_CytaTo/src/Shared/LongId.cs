@@ -1,0 +1,6 @@
+namespace Shared;
+
+public class LongId
+{
+    public long Id { get; set; }
+}

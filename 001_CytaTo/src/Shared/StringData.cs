@@ -1,0 +1,6 @@
+namespace Shared;
+
+public class StringData
+{
+    public string Value { get; set; } = null!;
+}
