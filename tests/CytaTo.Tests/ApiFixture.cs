@@ -39,7 +39,7 @@ public class ApiFixture : IAsyncLifetime
             })));
     }
 
-    public async Task InitializeAsync()
+    public virtual async Task InitializeAsync()
     {
         await SqlAsync($"CREATE DATABASE {database}", server);
         await SqlAsync(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "schema.sql")));
