@@ -11,14 +11,15 @@ public class SkillsTests(ApiFixture api) : IClassFixture<ApiFixture>
     {
         var client = await api.AdminAsync();
         long other = await api.AddUserAsync("ivan");
+        long project = (long)(await api.SqlAsync("""INSERT INTO "Project" ("Name", "IsEnabled") VALUES ('Skills', true) RETURNING "Id" """))!;
 
-        var budget = await (await client.PostPacketAsync("api/v1/Skills", new SkillExtended { idProject = 0, Budget = 12.5m, Subject = "Design", Enabled = true, IdAppUser = 1 })).Content.ReadFromJsonAsync<LongId>();
+        var budget = await (await client.PostPacketAsync("api/v1/Skills", new SkillExtended { idProject = project, Budget = 12.5m, Subject = "Design", Enabled = true, IdAppUser = 1 })).Content.ReadFromJsonAsync<LongId>();
         await client.PostPacketAsync("api/v1/Skills", new SkillExtended { idProject = 0, Budget = 3, Subject = "Moved", Enabled = true, IdAppUser = 1, IsTransfer = true });
         await client.PostPacketAsync("api/v1/Skills", new SkillExtended { idProject = 0, Budget = 4, Subject = "Ivan's", Enabled = false, IdAppUser = other });
 
-        var own = await client.GetFromJsonAsync<List<Skill>>("api/v1/Skills?idProject=0");
+        var own = await client.GetFromJsonAsync<List<Skill>>($"api/v1/Skills?idProject={project}");
         var skill = Assert.Single(own!);
-        Assert.Equal((budget!.Id, 0L, 12.5m, 0m, "Design"), (skill.Id, skill.idProject, skill.Budget, skill.Consumed, skill.Subject));
+        Assert.Equal((budget!.Id, project, 12.5m, 0m, "Design"), (skill.Id, skill.idProject, skill.Budget, skill.Consumed, skill.Subject));
         Assert.Equal("Moved", Assert.Single((await client.GetFromJsonAsync<List<Skill>>("api/v1/Skills?isTransfer=true"))!).Subject);
         Assert.Empty((await client.GetFromJsonAsync<List<Skill>>("api/v1/Skills?idProject=5"))!);
 
