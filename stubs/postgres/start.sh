@@ -8,7 +8,14 @@ here=$(cd "$(dirname "$0")" && pwd)
 command -v pg_ctlcluster >/dev/null || { apt-get update && apt-get install -y postgresql; }
 version=$(ls /usr/lib/postgresql | sort -n | tail -n 1)
 pg_lsclusters -h | grep -q "^$version main " || pg_createcluster "$version" main
-pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start
+# A machine copied from a running one holds a stale pid file, and one that starts the server at boot may still be
+# starting it: where nothing answers yet, stop whatever the pid file names and start the cluster afresh.
+if ! pg_isready -q; then
+    pg_ctlcluster "$version" main stop -m immediate 2>/dev/null || true
+    rm -f "/var/lib/postgresql/$version/main/postmaster.pid"
+    pg_ctlcluster "$version" main start
+fi
+for _ in $(seq 30); do pg_isready -q && break; sleep 1; done
 
 psql_postgres() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -qtA "$@"; }
 [ -n "$(psql_postgres -c "SELECT 1 FROM pg_roles WHERE rolname = 'cytato'")" ] ||
