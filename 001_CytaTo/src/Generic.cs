@@ -251,7 +251,7 @@ namespace CytaTo
             {
                 try
                 {
-                    sectionObject = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(jsonObject[section].ToString()!);
+                    sectionObject = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(System.Text.Json.JsonSerializer.Serialize(jsonObject[section]));
                 }
                 catch
                 {

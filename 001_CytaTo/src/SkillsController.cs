@@ -61,7 +61,7 @@ public class SkillsController : ControllerBase, IDisposable
             {
                 var userDb = await _db.AppUsers.FirstAsync(x => x.Id == userId);
                 if (userDb.IdAppUserManager == null || userDb.IdAppUserManager != User.GetId())
-                    return Forbid();
+                    return new Http403Result();
             }
         }
 
@@ -89,6 +89,13 @@ public class SkillsController : ControllerBase, IDisposable
     public async Task<IActionResult> Post(SecuredDataPacket packet)
     {
         var skillExtended = packet.CryptoDeserialize<SkillExtended>();
+
+        if (!User.IsInRole("admin"))
+        {
+            var dbUser = await _db.AppUsers.FirstOrDefaultAsync(x => x.Id == skillExtended.IdAppUser);
+            if (dbUser == null || dbUser.IdAppUserManager != User.GetId())
+                return new Http403Result();
+        }
 
         DataAccess.Skill skill = new()
         {
@@ -128,6 +135,13 @@ public class SkillsController : ControllerBase, IDisposable
             return NotFound();
         }
 
+        if (!User.IsInRole("admin"))
+        {
+            var dbUser = await _db.AppUsers.FirstAsync(x => x.Id == db.IdAppUser);
+            if (dbUser.IdAppUserManager == null || dbUser.IdAppUserManager != User.GetId())
+                return new Http403Result();
+        }
+
         db.Budget = token.Budget;
         db.Subject = token.Subject;
         db.Enabled = token.Enabled;
@@ -162,7 +176,7 @@ public class SkillsController : ControllerBase, IDisposable
         {
             var dbUser = await _db.AppUsers.FirstAsync(x=>x.Id == db.IdAppUser);
             if (dbUser.IdAppUserManager == null || dbUser.IdAppUserManager != User.GetId())
-                return Forbid();
+                return new Http403Result();
         }
 
         try

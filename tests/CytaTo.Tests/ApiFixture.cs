@@ -82,6 +82,20 @@ public class ApiFixture : IAsyncLifetime
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", packet!.AccessToken);
         return client;
     }
+
+    /// <summary>The administrator logged in while its admin flag is off: a user without the admin role.</summary>
+    public async Task<HttpClient> UserAsync()
+    {
+        await SqlAsync("""UPDATE "AppUser" SET "IsSysAdmin" = false WHERE "Id" = 1""");
+        try
+        {
+            return await AdminAsync();
+        }
+        finally
+        {
+            await SqlAsync("""UPDATE "AppUser" SET "IsSysAdmin" = true WHERE "Id" = 1""");
+        }
+    }
 }
 
 public static class ClientExtensions

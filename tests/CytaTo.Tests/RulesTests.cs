@@ -90,6 +90,7 @@ public class AppSettingsServiceTests
             using (var settings = new AppSettingsService())
             {
                 settings.UpdateAppSetting("ConnectionStrings", "DefaultConnection", "Server=db");
+                settings.UpdateAppSetting("ConnectionStrings", "Second", "added");
                 settings.UpdateAppSetting("ImageDirectory", "images");
                 settings.UpdateAppSetting("Serilog", "WriteTo", new[] { new WriteToEntry { Name = "File" } });
                 settings.Save();
@@ -98,6 +99,7 @@ public class AppSettingsServiceTests
             var saved = JsonDocument.Parse(File.ReadAllText(path)).RootElement;
             Assert.Equal("Server=db", saved.GetProperty("ConnectionStrings").GetProperty("DefaultConnection").GetString());
             Assert.Equal("kept", saved.GetProperty("ConnectionStrings").GetProperty("Other").GetString());
+            Assert.Equal("added", saved.GetProperty("ConnectionStrings").GetProperty("Second").GetString());
             Assert.Equal("images", saved.GetProperty("ImageDirectory").GetString());
             Assert.Equal("File", saved.GetProperty("Serilog").GetProperty("WriteTo")[0].GetProperty("Name").GetString());
         }

@@ -34,4 +34,21 @@ public class SkillsTests(ApiFixture api) : IClassFixture<ApiFixture>
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostPacketAsync("api/v1/Skills/Update", new SkillExtended { Id = budget.Id })).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await client.PostPacketAsync("api/v1/Skills", new SkillExtended { idProject = 77, IdAppUser = 1 })).StatusCode);
     }
+
+    [Fact]
+    public async Task AUserWhoIsNotAnAdminSetsSkillsOnlyForTheUsersHeManages()
+    {
+        var client = await api.UserAsync();
+        long managed = await api.AddUserAsync("kate", manager: 1);
+        long other = await api.AddUserAsync("leo");
+        long skill = (long)(await api.SqlAsync($"""INSERT INTO "Skill" VALUES (DEFAULT, 0, 5, 0, 'Leo''s', now(), true, {other}, false, {other}) RETURNING "Id" """))!;
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostPacketAsync("api/v1/Skills", new SkillExtended { idProject = 0, Budget = 1, IdAppUser = managed })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostPacketAsync("api/v1/Skills", new SkillExtended { idProject = 0, Budget = 1, IdAppUser = other })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostPacketAsync("api/v1/Skills/Update", new SkillExtended { Id = skill, Budget = 99 })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostPacketAsync("api/v1/Skills/Delete", skill)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync($"api/v1/Skills/GetUserSkills?userId={other}")).StatusCode);
+        Assert.Equal("5.00 " + other, await api.SqlAsync($"""SELECT concat_ws(' ', "Budget", "ApprovedBy") FROM "Skill" WHERE "Id" = {skill}"""));
+        Assert.Equal(1L, await api.SqlAsync($"""SELECT count(*) FROM "Skill" WHERE "IdAppUser" = {other}"""));
+    }
 }

@@ -23,9 +23,9 @@ public class StatsFixture : ApiFixture
 
 public class StatsTests(StatsFixture api) : IClassFixture<StatsFixture>
 {
-    private async Task<string> StatsAsync(string query)
+    private async Task<string> StatsAsync(string query, HttpClient? client = null)
     {
-        var client = await api.AdminAsync();
+        client ??= await api.AdminAsync();
         var rows = await client.GetFromJsonAsync<List<StatResult>>("api/v1/Stats?" + query);
         return string.Join("; ", rows!.Select(x => $"{x.Year}-{x.Month} {x.FullName}|{x.ProjectName}|{x.DepartmentName} {x.ApprovedWorkHours:0.#}/{x.ApprovedLeaveHours:0.#}/{x.PublicLeaveHours:0.#}").Order());
     }
@@ -53,8 +53,10 @@ public class StatsTests(StatsFixture api) : IClassFixture<StatsFixture>
     public async Task FiltersByUserProjectDepartmentAndPeriod()
     {
         Assert.Equal("2026-1 || 3/0.5/8", await StatsAsync("userId=-1"));
+        Assert.Equal("2026-1 || 3/0.5/8", await StatsAsync("userId=-1", await api.UserAsync()));
         Assert.Equal("2026-1 || 13/0.5/0", await StatsAsync("projectId=1"));
         Assert.Equal("2026-1 || 4/0/0; 2026-3 || 16/0/0", await StatsAsync("departmentId=2"));
         Assert.Equal("2026-3 || 16/0/0", await StatsAsync("fromMonth=2&toMonth=12&fromYear=2026&toYear=2026"));
+        Assert.Equal("2026-1 || 15/0.5/8", await StatsAsync("fromMonth=11&toMonth=2&fromYear=2025&toYear=2026"));
     }
 }

@@ -27,12 +27,21 @@ public class UpdatesTests(ApiFixture api) : IClassFixture<ApiFixture>
 
         Assert.Equal("CytaTo-2.0.msi", response.Content.Headers.ContentDisposition!.FileName);
         Assert.Equal([1, 2, 3], await response.Content.ReadAsByteArrayAsync());
+
+        File.WriteAllBytes(Path.Combine(api.UpdatesDirectory, "ClientSetup.msi"), new byte[1 << 20]);
+        using (var sending = await api.Factory.CreateClient().GetAsync("api/Updates/Download/big.msi", HttpCompletionOption.ResponseHeadersRead))
+        {
+            Assert.False(Generic.UPDATE_READ_WRITE_LOCK.TryEnterWriteLock());
+            Assert.Equal(1 << 20, (await sending.Content.ReadAsByteArrayAsync()).Length);
+        }
+        Assert.True(SpinWait.SpinUntil(Generic.UPDATE_READ_WRITE_LOCK.TryEnterWriteLock, 5000));
+        Generic.UPDATE_READ_WRITE_LOCK.ExitWriteLock();
     }
 
     [Fact]
     public async Task AnswersBusyWhileAnUpdateIsWritten()
     {
-        Assert.True(Generic.UPDATE_READ_WRITE_LOCK.TryEnterWriteLock());
+        Assert.True(SpinWait.SpinUntil(Generic.UPDATE_READ_WRITE_LOCK.TryEnterWriteLock, 5000));
         try
         {
             var response = await api.Factory.CreateClient().GetAsync("api/Updates");

@@ -37,7 +37,7 @@ public class StatsController : ControllerBase, IDisposable
         {
             var currentUser = Generic.GetId(User);
 
-            bool selfReport = userId == currentUser;
+            bool selfReport = userId == currentUser || userId == -1;
 
             if (userId == -1)
                 userId = currentUser;
@@ -50,9 +50,9 @@ public class StatsController : ControllerBase, IDisposable
                                                 && (departmentId == null || (long)x.IdDepartment == departmentId)
                                                 && (projectId == null || x.IdProject == projectId)
                                                 && ((fromYear == null || x.Year >= fromYear)
-                                                && (fromMonth == null || x.Month >= fromMonth)
+                                                && (fromMonth == null || x.Month >= fromMonth || (fromYear != null && x.Year > fromYear))
                                                 && (toYear == null || x.Year <= toYear)
-                                                && (toMonth == null || x.Month <= toMonth)));
+                                                && (toMonth == null || x.Month <= toMonth || (toYear != null && x.Year < toYear))));
 
             if (groupByName == 0 && groupByProject == 0 && groupByDepartment == 0)
             {

@@ -46,7 +46,8 @@ namespace CytaTo.Controllers
             }
             finally
             {
-                Generic.UPDATE_READ_WRITE_LOCK.ExitReadLock();
+                // the file is sent after the action returns: the read lock is held until the response has completed
+                Response.OnCompleted(() => { Generic.UPDATE_READ_WRITE_LOCK.ExitReadLock(); return Task.CompletedTask; });
             }
         }
 
@@ -71,7 +72,8 @@ namespace CytaTo.Controllers
             }
             finally
             {
-                Generic.UPDATE_READ_WRITE_LOCK.ExitReadLock();
+                // the file is sent after the action returns: the read lock is held until the response has completed
+                Response.OnCompleted(() => { Generic.UPDATE_READ_WRITE_LOCK.ExitReadLock(); return Task.CompletedTask; });
             }
         }
     }
