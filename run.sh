@@ -19,5 +19,5 @@ export ConnectionStrings__DefaultConnection="Host=127.0.0.1;Database=cytato;User
 if [ "${1:-}" = test ]; then
     dotnet test CytaTo.slnx --no-build
 else
-    dotnet run --project 001_CytaTo --no-build --urls http://127.0.0.1:5000
+    dotnet run --project CytaTo --no-build --urls http://127.0.0.1:5000
 fi
