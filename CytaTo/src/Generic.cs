@@ -13,7 +13,7 @@ namespace CytaTo
 
         public const string SECTION_LICENSE_SERVER = "LicenseServer";
         public const string SECTION_UPDATES_DIRECTORY = "UpdatesDirectory";
-        public const string SECTION_SERVER_UPDATES_DICRECTORY = "ServerUpdatesDirectory";
+        public const string SECTION_SERVER_UPDATES_DIRECTORY = "ServerUpdatesDirectory";
         public const string SECTION_IMAGE_DIRECTORY = "ImageDirectory";
         public const string SECTION_CONNECTION_STRINGS = "ConnectionStrings";
 

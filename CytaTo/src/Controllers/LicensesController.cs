@@ -121,16 +121,16 @@ public class LicensesController : ControllerBase, IDisposable
 
             await _db.SaveChangesAsync();    
 
-            var deativationResponse = await Generic.DeactivateCoreAsync(licenseRequest, _config, _httpClientFactory);
+            var deactivationResponse = await Generic.DeactivateCoreAsync(licenseRequest, _config, _httpClientFactory);
 
-            if (deativationResponse is OkResult)
+            if (deactivationResponse is OkResult)
             {
                 await transaction.CommitAsync();
                 AgileLicenseManager.Reset();
                 return Ok();
             }
             else
-                return deativationResponse;
+                return deactivationResponse;
         }
         catch (Exception ex)
         {

@@ -56,11 +56,11 @@ namespace CytaTo.Controllers
             {
                 var data = Generic.CryptoDeserialize<SetupData>(packet);
 
-                bool isContainarized = ContainerDetector.IsRunningInContainer();
+                bool isContainerized = ContainerDetector.IsRunningInContainer();
 
-                var connectionStringAgileDb = isContainarized ? _config.GetConnectionString("DefaultConnection")! : GenerateConnectionString(data);
+                var connectionStringAgileDb = isContainerized ? _config.GetConnectionString(Generic.SUB_SECTION_DEFAULT_CONNECTION)! : GenerateConnectionString(data);
 
-                var actualConnectionString = _config.GetConnectionString("DefaultConnection");
+                var actualConnectionString = _config.GetConnectionString(Generic.SUB_SECTION_DEFAULT_CONNECTION);
 
                 if (!string.IsNullOrEmpty(actualConnectionString) && actualConnectionString != connectionStringAgileDb)
                 {
@@ -74,7 +74,7 @@ namespace CytaTo.Controllers
                 if (!initResponse.IsOK())
                     return initResponse;
 
-                if (!isContainarized)
+                if (!isContainerized)
                 {
                     SaveSettings(connectionStringAgileDb, data);
 
@@ -178,10 +178,10 @@ namespace CytaTo.Controllers
         private void SaveSettings(string connectionStringAgileDb, SetupData data)
         {
             AppSettingsService appSettingsHelper = new AppSettingsService();
-            appSettingsHelper.UpdateAppSetting("ConnectionStrings", "DefaultConnection", connectionStringAgileDb);   
-            appSettingsHelper.UpdateAppSetting("UpdatesDirectory", data.ClientUpdatesDirectory);  
-            appSettingsHelper.UpdateAppSetting("ServerUpdatesDirectory", data.ServerUpdatesDirectory);
-            appSettingsHelper.UpdateAppSetting("ImageDirectory", data.ImagePath);
+            appSettingsHelper.UpdateAppSetting(Generic.SECTION_CONNECTION_STRINGS, Generic.SUB_SECTION_DEFAULT_CONNECTION, connectionStringAgileDb);   
+            appSettingsHelper.UpdateAppSetting(Generic.SECTION_UPDATES_DIRECTORY, data.ClientUpdatesDirectory);  
+            appSettingsHelper.UpdateAppSetting(Generic.SECTION_SERVER_UPDATES_DIRECTORY, data.ServerUpdatesDirectory);
+            appSettingsHelper.UpdateAppSetting(Generic.SECTION_IMAGE_DIRECTORY, data.ImagePath);
 
             WriteToEntry serilog = new WriteToEntry
             {
@@ -212,7 +212,7 @@ namespace CytaTo.Controllers
         [NonAction]
         private async Task<IActionResult> GetDbScriptAsync(SetupData data)
         {
-            var licenseServerUrl = _config.GetValue<string>("LicenseServer")!;
+            var licenseServerUrl = _config.GetValue<string>(Generic.SECTION_LICENSE_SERVER)!;
 
             HttpClient httpClient = _httpClientFactory.CreateClient();
 
@@ -226,7 +226,7 @@ namespace CytaTo.Controllers
 
                     string script = NativeCalls.DecryptServerSym(payLoad.Value.GetPointer()).GetString()!;
 
-                    script = script.Replace("AgileDB", data.DbName);
+                    script = script.Replace(Generic.DEFAULT_DATABASE_NAME, data.DbName);
 
                     return Ok(script);
                 }
@@ -297,9 +297,9 @@ namespace CytaTo.Controllers
         [NonAction]
         private string GenerateConnectionString(SetupData data)
         {
-            String win = $"User Id={data.DbUserName}; Password={data.DbPassword}";
+            String credentials = $"User Id={data.DbUserName}; Password={data.DbPassword}";
 
-            var connectionString = $"Server={data.DbServerName};Database={data.DbName};" + win + ";TrustServerCertificate=true;";
+            var connectionString = $"Server={data.DbServerName};Database={data.DbName};" + credentials + ";TrustServerCertificate=true;";
 
             return connectionString;
         }

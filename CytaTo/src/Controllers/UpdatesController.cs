@@ -26,10 +26,10 @@ namespace CytaTo.Controllers
 
             try
             {
-                if (_config["UpdatesDirectory"] == null)
+                if (_config[Generic.SECTION_UPDATES_DIRECTORY] == null)
                     return NotFound();
 
-                string fullName = Path.Combine(_config["UpdatesDirectory"]!, Generic.UPDATE_XML_FILE_NAME);
+                string fullName = Path.Combine(_config[Generic.SECTION_UPDATES_DIRECTORY]!, Generic.UPDATE_XML_FILE_NAME);
 
                 if (!System.IO.File.Exists(fullName))
                 {
@@ -61,7 +61,7 @@ namespace CytaTo.Controllers
 
             try
             {
-                string fullName = Path.Combine(_config["UpdatesDirectory"]!, Generic.UPDATE_MSI_FILE_NAME);
+                string fullName = Path.Combine(_config[Generic.SECTION_UPDATES_DIRECTORY]!, Generic.UPDATE_MSI_FILE_NAME);
                 var updateFile = new FileStream(fullName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, useAsync: true);
                 return File(updateFile, "application/x-ms-installer", fileName);
             }
