@@ -363,7 +363,7 @@ namespace CytaTo
                     return Ok(GenerateAuthenticationPacket(user));
                 }
                 else
-                    return StatusCode(418);
+                    return StatusCode(StatusCodes.Status418ImATeapot);
             }
             catch (InvalidLicenseException)
             {

@@ -17,9 +17,9 @@ namespace CytaTo;
 public class SkillsController : ControllerBase, IDisposable
 {
     private AgileDbContext _db;
-    private ILogger<ProjectsController> _logger;
+    private ILogger<SkillsController> _logger;
     public SkillsController(AgileDbContext db,
-        ILogger<ProjectsController> logger)
+        ILogger<SkillsController> logger)
     {
         _db = db;
         _logger = logger;

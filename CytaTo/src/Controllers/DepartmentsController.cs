@@ -11,12 +11,12 @@ namespace CytaTo.Controllers
     public class DepartmentsController : ControllerBase, IDisposable
     {
         private AgileDbContext _db;
-        private readonly ILogger<ProjectsController> _logger;
+        private readonly ILogger<DepartmentsController> _logger;
 
         //#####################################################################################
 
         public DepartmentsController(AgileDbContext db, 
-                               ILogger<ProjectsController> logger)
+                               ILogger<DepartmentsController> logger)
         {
             _db = db;
 

@@ -11,9 +11,9 @@ namespace CytaTo.Controllers;
 public class SettingsController : ControllerBase, IDisposable
 {
     private readonly AgileDbContext _db;
-    private readonly ILogger<AppUsersController> _logger;
+    private readonly ILogger<SettingsController> _logger;
 
-    public SettingsController(AgileDbContext db, ILogger<AppUsersController> logger)
+    public SettingsController(AgileDbContext db, ILogger<SettingsController> logger)
     {
         _db = db;
         _logger = logger;

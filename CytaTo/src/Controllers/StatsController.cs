@@ -13,8 +13,8 @@ namespace CytaTo.Controllers;
 public class StatsController : ControllerBase, IDisposable
 {
         private AgileDbContext _db;
-        private Microsoft.Extensions.Logging.ILogger<TasksController> _logger;
-        public StatsController(AgileDbContext db, Microsoft.Extensions.Logging.ILogger<TasksController> logger)
+        private Microsoft.Extensions.Logging.ILogger<StatsController> _logger;
+        public StatsController(AgileDbContext db, Microsoft.Extensions.Logging.ILogger<StatsController> logger)
         {
             _db = db;
             _logger = logger;
