@@ -103,8 +103,6 @@ namespace CytaTo
             {
                 PartialSafeGetLicenseManager(_db, _logger);
 
-                long id = User.GetId();
-
                 db = await _db.AppUsers.Include(x => x.IdAppUserManagerNavigation)
                                  .Where(x => (showDisabled == 1 || x.IsEnabled) && x.IdDepartment == idDepartment)
                                  .OrderBy(x => x.FullName)
@@ -139,8 +137,6 @@ namespace CytaTo
             try
             {
                 PartialSafeGetLicenseManager(_db, _logger);
-
-                long id = User.GetId();
 
                 db = await _db.AppUsers.Where(x => (showDisabled == 1 || x.IsEnabled) && x.FullName.Contains(name))
                                  .OrderBy(x => x.FullName)
@@ -205,8 +201,7 @@ namespace CytaTo
                 if (_licenseManager == null || enabledUsers >= _licenseManager.NumberOfUsers)
                     return this.InvalidLicense();
 
-                AppUser user = new AppUser();
-                user = new AppUser()
+                AppUser user = new AppUser()
                 {
                     StartDate = token.StartDate,
                     TerminationDate = token.TerminationDate,
@@ -315,9 +310,7 @@ namespace CytaTo
             {
                 PartialSafeGetLicenseManager(_db, _logger);
                 long id = packet.CryptoDeserialize<long>();
-                AppUser? db;
-
-                db = await _db.AppUsers.FirstOrDefaultAsync(x => x.Id == id);
+                AppUser? db = await _db.AppUsers.FirstOrDefaultAsync(x => x.Id == id);
                 if (db == null)
                     return NotFound();
 
@@ -415,9 +408,7 @@ namespace CytaTo
             {
                 PartialSafeGetLicenseManager(_db, _logger);
                 long id = User.GetId();
-                AppUser? db;
-
-                db = await _db.AppUsers.FirstOrDefaultAsync(x => x.Id == id);
+                AppUser? db = await _db.AppUsers.FirstOrDefaultAsync(x => x.Id == id);
                 if (db == null)
                     return Unauthorized();
 

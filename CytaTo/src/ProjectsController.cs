@@ -89,8 +89,7 @@ namespace CytaTo
 
             var retProject = Generic.CryptoDeserialize<Shared.ProjectExtended>(packet);
 
-            DataAccess.Project project = new DataAccess.Project();
-            project = new DataAccess.Project
+            DataAccess.Project project = new DataAccess.Project
             {
                 Name = retProject.Name,
                 Admin = retProject.IdAdmin,
@@ -101,7 +100,7 @@ namespace CytaTo
                 await _db.Projects.AddAsync(project);
                 await _db.SaveChangesAsync();
             }
-            catch (DbUpdateException ex) { return Conflict(); }
+            catch (DbUpdateException) { return Conflict(); }
             return Ok(new LongId() { Id = project.Id });
         }
 
@@ -132,7 +131,7 @@ namespace CytaTo
                 _db.Projects.Update(project);
                 await _db.SaveChangesAsync();
             }
-            catch (DbUpdateException ex) { return Conflict(); }
+            catch (DbUpdateException) { return Conflict(); }
             return Ok();
         }
 
@@ -159,7 +158,7 @@ namespace CytaTo
                 _db.Projects.Remove(project);
                 await _db.SaveChangesAsync();
             }
-            catch (DbUpdateException ex) { return Conflict(); }
+            catch (DbUpdateException) { return Conflict(); }
             return Ok();
         }
 

@@ -42,9 +42,7 @@ public class SkillsController : ControllerBase, IDisposable
                 CreationDate = skill.CreationDate
             });
         
-        var db = await ret.AsNoTracking().ToListAsync();
-        
-        return db;
+        return await ret.AsNoTracking().ToListAsync();
     }
 
     /// <summary>
@@ -79,9 +77,7 @@ public class SkillsController : ControllerBase, IDisposable
             IsTransfer = skill.IsTransfer
         });
         
-        var db = await ret.AsNoTracking().ToListAsync();
-        
-        return Ok(db);
+        return Ok(await ret.AsNoTracking().ToListAsync());
     }
 
     [XAuthorize]

@@ -30,13 +30,11 @@ namespace CytaTo.Controllers
         {
             try
             {
-                var result= await _db.Departments
+                return await _db.Departments
                              .Select(department => new Shared.Department { Id=department.Id, Name=department.Name })
                              .OrderBy(x => x.Id)
                              .AsNoTracking()
                              .ToListAsync();
-
-                return result;
             }
             catch
             {

@@ -141,9 +141,7 @@ namespace CytaTo.Controllers
         [NonAction]
         private async Task<IActionResult> InitDbAsync(SetupData data, string connectionStringAgileDb)
         {
-            Guid? instanceId = null;
-
-            instanceId = GetInstanceId(connectionStringAgileDb);
+            Guid? instanceId = GetInstanceId(connectionStringAgileDb);
 
             if (!instanceId.HasValue)
             {
@@ -232,9 +230,7 @@ namespace CytaTo.Controllers
                 }
                 else
                 {
-                    var objectResult = await GenerateObjectResultAsync(response);
-
-                    return objectResult;
+                    return await GenerateObjectResultAsync(response);
                 }
             }
         }
@@ -299,9 +295,7 @@ namespace CytaTo.Controllers
         {
             String credentials = $"User Id={data.DbUserName}; Password={data.DbPassword}";
 
-            var connectionString = $"Server={data.DbServerName};Database={data.DbName};" + credentials + ";TrustServerCertificate=true;";
-
-            return connectionString;
+            return $"Server={data.DbServerName};Database={data.DbName};" + credentials + ";TrustServerCertificate=true;";
         }
 
         public void Dispose()

@@ -47,7 +47,7 @@ public class StatsController : ControllerBase, IDisposable
             // prepare query
             var input = _db.AllStatViews.Where(x => ((selfReport && x.IdAppUser == userId)
                                                 || ((isAdmin || x.IdAppUserManager == currentUser) && (userId == null || x.IdAppUser == userId)))
-                                                && (departmentId == null || (long)x.IdDepartment == departmentId)
+                                                && (departmentId == null || x.IdDepartment == departmentId)
                                                 && (projectId == null || x.IdProject == projectId)
                                                 && ((fromYear == null || x.Year >= fromYear)
                                                 && (fromMonth == null || x.Month >= fromMonth || (fromYear != null && x.Year > fromYear))
@@ -56,41 +56,33 @@ public class StatsController : ControllerBase, IDisposable
 
             if (groupByName == 0 && groupByProject == 0 && groupByDepartment == 0)
             {
-                var result = await GetStatSums(input);
-                return Ok(result);
+                return Ok(await GetStatSums(input));
             }
             else if (groupByName == 1 && groupByProject == 0 && groupByDepartment == 0)
             {
-                var result = await GetStatSumsGroupByName(input);
-                return Ok(result);
+                return Ok(await GetStatSumsGroupByName(input));
             }
             else if (groupByName == 0 && groupByProject == 1 && groupByDepartment == 0)
             {
-                var result = await GetStatSumsGroupByProject(input);
-                return Ok(result);
+                return Ok(await GetStatSumsGroupByProject(input));
             }
             else if (groupByName == 0 && groupByProject == 0 && groupByDepartment == 1)
             {
-                var result = await GetStatSumsGroupByDepartment(input);
-                return Ok(result);
+                return Ok(await GetStatSumsGroupByDepartment(input));
             }
             else if (groupByName == 1 && groupByProject == 1 && groupByDepartment == 0)
             {
-                var result = await GetStatSumsGroupByProjectAndName(input);
-                return Ok(result);
+                return Ok(await GetStatSumsGroupByProjectAndName(input));
             }
             else if (groupByName == 1 && groupByProject == 0 && groupByDepartment == 1)
             {
-                var result = await GetStatSumsGroupByDepartmentAndName(input);
-                return Ok(result);
+                return Ok(await GetStatSumsGroupByDepartmentAndName(input));
             }
             else if (groupByName == 0 && groupByProject == 1 && groupByDepartment == 1)
             {
-                var result = await GetStatSumsGroupByDepartmentAndProject(input);
-                return Ok(result);
+                return Ok(await GetStatSumsGroupByDepartmentAndProject(input));
             }
-            var resultAll = await GetStatSumsGroupByAll(input);
-            return Ok(resultAll);
+            return Ok(await GetStatSumsGroupByAll(input));
         }
 
         [NonAction]
